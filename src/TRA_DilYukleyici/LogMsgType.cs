@@ -1,0 +1,11 @@
+namespace TRA_LanguageInstaller
+{
+    enum LogMsgType
+    {
+        Error,
+        Information,
+        Warning,
+        General,
+        Unknown
+    };
+}
