@@ -1292,7 +1292,7 @@ namespace TRA_LanguageInstaller
         {
             Globals.MainArchive = new Globals.BigFile();
             Globals.NumOfNewParts = 0;
-            Globals.RootPath = dir + "\\";
+            Globals.RootPath = dir + Path.DirectorySeparatorChar;
             Globals.NewPartFile = null;
         }
 
