@@ -1304,7 +1304,7 @@ namespace TRA_LanguageInstaller
 
         static bool IsAlreadyPatched()
         {
-            return File.Exists(Globals.RootPath + s_LocalizedTable);
+            return File.Exists(Globals.RootPath + s_BackupFile);
         }
 
         static void CloseArchiveStreams()
