@@ -786,7 +786,7 @@ namespace TRA_LanguageInstaller
                 catch (Exception ex)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
-                    LogConsoleAndFile("ERROR: {0}", LogMsgType.Error);
+                    LogConsoleAndFile("ERROR: {0}", ex.Message, LogMsgType.Error);
                     LogExceptionInfo(ex);
 
                     retCode = 0;
