@@ -68,31 +68,41 @@ public static class GameFolder
         Write("fontdesc.bin", Concat(Entry(4, 1, FontDescId, 0, newGlyphs.Length), References(1), newGlyphs));
         Write("FMVID.bin", Text("FMV altyazıları: Lara Croft'un maceraları"));
 
-        var vs = new BinaryWriter(new MemoryStream());
-        vs.Write(1); vs.Write(48u);
-        vs.Write(VoiceHash); vs.Write(AllLocales); vs.Write(2);
-        vs.Write(2048u); vs.Write(1); vs.Write(Text(VoiceTexts[0]).Length);
-        vs.Write((uint)(2048 + voice1.Length)); vs.Write(2); vs.Write(Text(VoiceTexts[1]).Length); vs.Write(Text(VoiceTexts[2]).Length);
-        foreach (var t in VoiceTexts)
-            vs.Write(Text(t));
-        Write("vsdb.bin", ((MemoryStream)vs.BaseStream).ToArray());
+        Write("vsdb.bin", Bytes(vs =>
+        {
+            vs.Write(1); vs.Write(48u);
+            vs.Write(VoiceHash); vs.Write(AllLocales); vs.Write(2);
+            vs.Write(2048u); vs.Write(1); vs.Write(Text(VoiceTexts[0]).Length);
+            vs.Write((uint)(2048 + voice1.Length)); vs.Write(2); vs.Write(Text(VoiceTexts[1]).Length); vs.Write(Text(VoiceTexts[2]).Length);
+            foreach (var t in VoiceTexts)
+                vs.Write(Text(t));
+        }));
 
-        var cs = new BinaryWriter(new MemoryStream());
-        cs.Write(1); cs.Write(44u);
-        cs.Write(CineHash); cs.Write(AllLocales); cs.Write(2);
-        cs.Write(2048u); cs.Write(32u); cs.Write(Text(CineTexts[0]).Length);
-        cs.Write((uint)(2048 + cine1.Length)); cs.Write(32u); cs.Write(Text(CineTexts[1]).Length);
-        foreach (var t in CineTexts)
-            cs.Write(Text(t));
-        Write("csdb.bin", ((MemoryStream)cs.BaseStream).ToArray());
+        Write("csdb.bin", Bytes(cs =>
+        {
+            cs.Write(1); cs.Write(44u);
+            cs.Write(CineHash); cs.Write(AllLocales); cs.Write(2);
+            cs.Write(2048u); cs.Write(32u); cs.Write(Text(CineTexts[0]).Length);
+            cs.Write((uint)(2048 + cine1.Length)); cs.Write(32u); cs.Write(Text(CineTexts[1]).Length);
+            foreach (var t in CineTexts)
+                cs.Write(Text(t));
+        }));
 
-        var ig = new BinaryWriter(new MemoryStream());
-        ig.Write(1); ig.Write(40u);
-        ig.Write(InGameHash); ig.Write(1);
-        ig.Write(1); ig.Write((uint)(8 + 2 * 20 + sceneScript.Length)); ig.Write(1);
-        ig.Write(16u); ig.Write(32u); ig.Write((uint)Text(InGameText).Length);
-        ig.Write(Text(InGameText));
-        Write("igdb.bin", ((MemoryStream)ig.BaseStream).ToArray());
+        Write("igdb.bin", Bytes(ig =>
+        {
+            ig.Write(1); ig.Write(40u);
+            ig.Write(InGameHash); ig.Write(1);
+            ig.Write(1); ig.Write((uint)(8 + 2 * 20 + sceneScript.Length)); ig.Write(1);
+            ig.Write(16u); ig.Write(32u); ig.Write((uint)Text(InGameText).Length);
+            ig.Write(Text(InGameText));
+        }));
+    }
+
+    static byte[] Bytes(Action<BinaryWriter> write)
+    {
+        var stream = new MemoryStream();
+        write(new BinaryWriter(stream));
+        return stream.ToArray();
     }
 
     static byte[] Text(string s) => s_Utf8.GetBytes(s);
@@ -112,13 +122,11 @@ public static class GameFolder
         return block;
     }
 
-    static byte[] Entry(byte type, uint refCount, uint id, uint langId, int dataSize)
+    static byte[] Entry(byte type, uint refCount, uint id, uint langId, int dataSize) => Bytes(w =>
     {
-        var w = new BinaryWriter(new MemoryStream());
         w.Write((uint)dataSize); w.Write(type); w.Write((byte)0); w.Write((ushort)0);
         w.Write(refCount << 8); w.Write(id); w.Write(langId);
-        return ((MemoryStream)w.BaseStream).ToArray();
-    }
+    });
 
     static byte[] References(uint count) => Enumerable.Repeat((byte)0xAA, (int)count * 8).ToArray();
 
