@@ -738,13 +738,13 @@ namespace TRA_LanguageInstaller
             {
                 patchArg = args[2];
 
-                if (patchArg != null && patchArg == "-nolog") // Enable logging if requested.
+                if (args.Length < 4 || args[3] != "-nolog") // Enable logging unless it was turned off.
                     LoggingSystem.EnableLogging(logPath);
             }
 
             LogSystemInfo();
             var prevColor = Console.ForegroundColor;
-            ResetGlobals(logPath);
+            ResetGlobals(rootGamePath);
 
             if (IsGameFolder())
             {
@@ -754,7 +754,7 @@ namespace TRA_LanguageInstaller
 
                 try
                 {
-                    switch (rootGamePath)
+                    switch (patchArg)
                     {
                         case "-p":
                             if (IsAlreadyPatched())
@@ -794,7 +794,7 @@ namespace TRA_LanguageInstaller
             }
             else
             {
-                LogConsoleAndFile("ERROR: Invalid game path: {0}", logPath, LogMsgType.Error);
+                LogConsoleAndFile("ERROR: Invalid game path: {0}", rootGamePath, LogMsgType.Error);
                 retCode = 0;
             }
 

@@ -17,11 +17,13 @@ public sealed class InstallerTests : IDisposable
 
     readonly string _root = Directory.CreateTempSubdirectory("tra-tests-").FullName;
     readonly string _game;
+    readonly string _log;
     readonly string _registry;
 
     public InstallerTests()
     {
         _game = Path.Combine(_root, "game");
+        _log = Directory.CreateDirectory(Path.Combine(_root, "log")).FullName;
         _registry = Path.Combine(_root, "registry");
         GameFolder.Build(_game);
     }
@@ -29,6 +31,8 @@ public sealed class InstallerTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     string Game(string name) => Path.Combine(_game, name);
+
+    string Log => File.ReadAllText(Path.Combine(_log, "log.txt"));
 
     string RegistryValues => Path.Combine(_registry, "LocalMachine", "software", "tra_languageinstaller", "patch", "values.xml");
 
@@ -96,7 +100,7 @@ public sealed class InstallerTests : IDisposable
     {
         var before = Archive();
 
-        var (exitCode, output) = Run("-p", _game);
+        var (exitCode, output) = Run(_game, _log, "-p");
 
         Assert.Contains("Patching ended successfully.", output);
         Assert.Equal(1, exitCode);
@@ -144,9 +148,9 @@ public sealed class InstallerTests : IDisposable
     {
         var original = File.ReadAllBytes(Game("GEA_Bigfile.0000"));
         int headerSize = 4 + 20 * BitConverter.ToInt32(original, 0);
-        Run("-p", _game);
+        Run(_game, _log, "-p");
 
-        var (exitCode, output) = Run("-r", _game);
+        var (exitCode, output) = Run(_game, _log, "-r");
 
         Assert.Contains("Recovering ended successfully.", output);
         Assert.Equal(1, exitCode);
@@ -161,14 +165,14 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void PatchAndUnpatchHeedTheFolderState()
     {
-        var (_, output) = Run("-r", _game);
+        var (_, output) = Run(_game, _log, "-r");
         Assert.Contains("Nothing to unpatch.", output);
 
-        Run("-p", _game);
+        Run(_game, _log, "-p");
         var archive = File.ReadAllBytes(Game("GEA_Bigfile.0000"));
         var newPart = File.ReadAllBytes(Game("GEA_Bigfile.0001"));
 
-        var (exitCode, again) = Run("-p", _game);
+        var (exitCode, again) = Run(_game, _log, "-p");
 
         Assert.Contains("Already patched.", again);
         Assert.Equal(0, exitCode);
@@ -183,7 +187,7 @@ public sealed class InstallerTests : IDisposable
         Assert.Contains("Call with two string arguments", Run().Output);
 
         var notAGame = Directory.CreateDirectory(Path.Combine(_root, "not-a-game")).FullName;
-        var (exitCode, output) = Run("-p", notAGame);
+        var (exitCode, output) = Run(notAGame, _log, "-p");
 
         Assert.Contains("ERROR: Invalid game path: " + notAGame, output);
         Assert.Equal(0, exitCode);
@@ -192,9 +196,12 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void LogHoldsTheSystemTheGameAndTheSteps()
     {
-        Run("-p", _game, "-nolog");
+        Run(_game, _log, "-r", "-nolog");
+        Assert.False(File.Exists(Path.Combine(_log, "log.txt")));
 
-        var log = File.ReadAllText(Game("log.txt"));
+        Run(_game, _log, "-p");
+
+        var log = Log;
         var md5 = string.Concat(MD5.HashData(File.ReadAllBytes(Game("tra.exe"))).Select(b => b.ToString("x")));
         Assert.Contains("SYSTEM information:", log);
         Assert.Contains("GAME information:", log);
@@ -209,14 +216,14 @@ public sealed class InstallerTests : IDisposable
         var original = File.ReadAllBytes(Game("GEA_Bigfile.0000"));
         File.Delete(Game("fontdesc.bin"));
 
-        var (exitCode, output) = Run("-p", _game, "-nolog");
+        var (exitCode, output) = Run(_game, _log, "-p");
 
         Assert.Matches("ERROR: .*fontdesc.bin", output);
         Assert.Equal(0, exitCode);
         Assert.Equal(original, File.ReadAllBytes(Game("GEA_Bigfile.0000")));
         Assert.False(File.Exists(Game("GEA_Bigfile.0001")));
         Assert.False(File.Exists(Game("GEA_Bigfile.bak")));
-        Assert.Contains("EXCEPTION CAUGHT information:", File.ReadAllText(Game("log.txt")));
+        Assert.Contains("EXCEPTION CAUGHT information:", Log);
     }
 
     [Fact]
@@ -226,12 +233,12 @@ public sealed class InstallerTests : IDisposable
         File.WriteAllBytes(Game("csdb.bin"), [.. BitConverter.GetBytes(1), .. BitConverter.GetBytes(20),
             .. BitConverter.GetBytes(0xDEADBEEF), .. BitConverter.GetBytes(AllLocales), .. BitConverter.GetBytes(0)]);
 
-        var (exitCode, output) = Run("-p", _game, "-nolog");
+        var (exitCode, output) = Run(_game, _log, "-p");
 
         Assert.Contains("Importing cinematic's subtitles..." + Environment.NewLine + "Failed step. Check log for more details.", output);
         Assert.Contains("Patching ended successfully.", output);
         Assert.Equal(1, exitCode);
-        Assert.Contains("Couldn't import cinematic with hash 'DEADBEEF'", File.ReadAllText(Game("log.txt")));
+        Assert.Contains("Couldn't import cinematic with hash 'DEADBEEF'", Log);
         var after = Archive();
         Assert.Equal(before[(CineHash, AllLocales)], after[(CineHash, AllLocales)]);
         Assert.Equal(File.ReadAllBytes(Game("FMVID.bin")), after[(FmvHash, AllLocales)]);
