@@ -273,12 +273,12 @@ namespace TRA_LanguageInstaller
             {
                 LogConsoleAndFile("Importing the font file...", LogMsgType.Information);
 
-                int fileID = GetIndexOfFile(0x625B0E2D, uint.MaxValue);
-                if (fileID == -1)
+                int fileIndex = GetIndexOfFile(0x625B0E2D, uint.MaxValue);
+                if (fileIndex == -1)
                     throw new Exception("Failed to obtain the ID and index to add the file now or it doesn't exist in the archive");
 
                 fs = new FileStream(Globals.RootPath + s_FontFile, FileMode.Open, FileAccess.Read);
-                ImportFile(fs, fileID, (uint)fs.Length);
+                ImportFile(fs, fileIndex, (uint)fs.Length);
                 LogConsoleAndFile("Done.", LogMsgType.Information);
             }
             finally
@@ -303,7 +303,7 @@ namespace TRA_LanguageInstaller
                 fnt = File.Open(fn, FileMode.Create, FileAccess.ReadWrite);
                 ExtractFromArchive(fnt, iFontList);
 
-                fntlist = File.Open(Globals.RootPath + Program.s_FontDecriptionFile, FileMode.Open, FileAccess.Read);
+                fntlist = File.Open(Globals.RootPath + Program.s_FontDescriptionFile, FileMode.Open, FileAccess.Read);
 
                 BinaryReader srlist = new BinaryReader(fntlist), srnt = new BinaryReader(fnt);
                 BinaryWriter swnt = new BinaryWriter(fnt);
@@ -427,10 +427,10 @@ namespace TRA_LanguageInstaller
                     InteractiveDrm drm;
                     drm.Hash = reader.ReadUInt32();
 
-                    var cntCnt = reader.ReadInt32();
+                    var cineCnt = reader.ReadInt32();
 
-                    drm.Cines = new List<InteractiveCine>(cntCnt);
-                    for (var cnt = 0; cnt < cntCnt; ++cnt)
+                    drm.Cines = new List<InteractiveCine>(cineCnt);
+                    for (var cineIdx = 0; cineIdx < cineCnt; ++cineIdx)
                     {
                         InteractiveCine cine;
                         cine.DrmTblCineIdx = reader.ReadInt32();
@@ -483,7 +483,7 @@ namespace TRA_LanguageInstaller
             foreach (var toImportFile in db)
             {
                 uint fileHash = toImportFile.Hash, filter = uint.MaxValue;
-                int fileId = -1;
+                int fileIndex = -1;
 
                 FileStream org = null, dst = null, dstOrg = null;
                 MemoryStream ms = null;
@@ -491,15 +491,15 @@ namespace TRA_LanguageInstaller
 
                 try
                 {
-                    fileId = GetIndexOfFile(fileHash, filter);
-                    if (fileId == -1)
+                    fileIndex = GetIndexOfFile(fileHash, filter);
+                    if (fileIndex == -1)
                         throw new Exception(
                           String.Format("Couldn't find the file with hash '{0}' inside the archive",
                             fileHash.ToString("X")));
 
 
                     org = File.Open(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite);
-                    ExtractFromArchive(org, fileId);
+                    ExtractFromArchive(org, fileIndex);
 
                     var srorg = new BinaryReader(org);
 
@@ -640,7 +640,7 @@ namespace TRA_LanguageInstaller
                             WriteFile(nc, dstOrg, (uint)nc.Length);
 
 
-                        ImportFile(dstOrg, fileId, (uint)dstOrg.Length);
+                        ImportFile(dstOrg, fileIndex, (uint)dstOrg.Length);
                     }
                     finally
                     {
@@ -697,12 +697,12 @@ namespace TRA_LanguageInstaller
             {
                 LogConsoleAndFile("Importing the localised resources...", LogMsgType.Information);
 
-                int fileID = GetIndexOfFile(0x7CD333D3, 0xffffffe1);
-                if (fileID == -1)
+                int fileIndex = GetIndexOfFile(0x7CD333D3, 0xffffffe1);
+                if (fileIndex == -1)
                     throw new Exception("Failed to obtain the ID and index to add the file now or it doesn't exist in the archive");
 
                 fs = new FileStream(Globals.RootPath + s_LocalizedTable, FileMode.Open, FileAccess.Read);
-                ImportFile(fs, fileID, (uint)fs.Length);
+                ImportFile(fs, fileIndex, (uint)fs.Length);
                 LogConsoleAndFile("Done.", LogMsgType.Information);
             }
             finally
@@ -912,11 +912,11 @@ namespace TRA_LanguageInstaller
             }
         }
 
-        static void ImportFile(FileStream stream, int iLoc, uint size)
+        static void ImportFile(FileStream stream, int fileIndex, uint size)
         {
             CreateNewPartIfNeeded(size);
-            ImportNewOffset(iLoc);
-            ImportNewSize(iLoc, size);
+            ImportNewOffset(fileIndex);
+            ImportNewSize(fileIndex, size);
             stream.Position = 0;
             WriteWithPadding(stream, Globals.NewPartFile, 2048);
         }
@@ -987,11 +987,11 @@ namespace TRA_LanguageInstaller
         static void ImportNewOffset(int fileIndex, UInt32 offset)
         {
             Byte[] buffer;
-            Int64 newOffset = (Int64)Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 8;
+            Int64 fieldPosition = (Int64)Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 8;
 
             buffer = BitConverter.GetBytes(offset);
 
-            Globals.MainArchive.bigFilesStream[0].Seek(newOffset, SeekOrigin.Begin);
+            Globals.MainArchive.bigFilesStream[0].Seek(fieldPosition, SeekOrigin.Begin);
             Globals.MainArchive.bigFilesStream[0].Write(buffer, 0, buffer.Length);
             Globals.MainArchive.fileInfos[fileIndex].offset = offset;
             Globals.MainArchive.bigFilesStream[0].Flush();
@@ -1008,12 +1008,12 @@ namespace TRA_LanguageInstaller
         static void ImportNewSize(int fileIndex, UInt32 size)
         {
             Byte[] buffer;
-            Int64 newOffset =
+            Int64 fieldPosition =
                 (Int64)Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 4;
 
             buffer = BitConverter.GetBytes(size);
 
-            Globals.MainArchive.bigFilesStream[0].Seek(newOffset, SeekOrigin.Begin);
+            Globals.MainArchive.bigFilesStream[0].Seek(fieldPosition, SeekOrigin.Begin);
             Globals.MainArchive.bigFilesStream[0].Write(buffer, 0, buffer.Length);
             Globals.MainArchive.fileInfos[fileIndex].size = size;
             Globals.MainArchive.bigFilesStream[0].Flush();
@@ -1024,10 +1024,10 @@ namespace TRA_LanguageInstaller
             UInt32 filesTableSize = (uint)(Globals.MainArchive.NumOfFiles * 20);
             UInt32 newFilesTableSize = filesTableSize + 20;
 
-            uint points = (filesTableSize + 2047) & ~2047u;
-            uint pointered = (newFilesTableSize + 2047) & ~2047u;
+            uint alignedTableSize = (filesTableSize + 2047) & ~2047u;
+            uint alignedNewTableSize = (newFilesTableSize + 2047) & ~2047u;
 
-            if (points != pointered)
+            if (alignedTableSize != alignedNewTableSize)
                 throw new Exception("New File Hash and locale footer Points are not equal.");
 
             Globals.MainArchive.NumOfFiles++;
@@ -1656,7 +1656,7 @@ namespace TRA_LanguageInstaller
             LoggingSystem.LogMessage("END of EXCEPTION INFO.");
         }
 
-        static void WriteFile(FileStream scrFile, FileStream destFile, uint fileSize)
+        static void WriteFile(FileStream srcFile, FileStream destFile, uint fileSize)
         {
             uint rest = fileSize % 2048;
             uint numLoops = (fileSize - rest) / 2048;
@@ -1664,24 +1664,24 @@ namespace TRA_LanguageInstaller
 
             for (uint i = 0; i < numLoops; ++i)
             {
-                scrFile.Read(data, 0, data.Length);
+                srcFile.Read(data, 0, data.Length);
                 destFile.Write(data, 0, data.Length);
             }
 
             if (rest > 0)
             {
-                scrFile.Read(data, 0, (int)rest);
+                srcFile.Read(data, 0, (int)rest);
                 destFile.Write(data, 0, (int)rest);
             }
 
             destFile.Flush();
         }
 
-        static void WriteWithPadding(FileStream scrFile, FileStream destFile, uint paddingSize)
+        static void WriteWithPadding(FileStream srcFile, FileStream destFile, uint paddingSize)
         {
             uint size = 0;
-            size = paddingSize - ((uint)scrFile.Length % paddingSize);
-            WriteFile(scrFile, destFile, (uint)scrFile.Length);
+            size = paddingSize - ((uint)srcFile.Length % paddingSize);
+            WriteFile(srcFile, destFile, (uint)srcFile.Length);
 
             byte[] array = new byte[size];
 

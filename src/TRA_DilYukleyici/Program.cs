@@ -7,7 +7,7 @@ namespace TRA_LanguageInstaller
         static readonly string s_BackupFile = "GEA_Bigfile.bak";
 
         static readonly string s_FontFile = "font.bin";
-        static readonly string s_FontDecriptionFile = "fontdesc.bin";
+        static readonly string s_FontDescriptionFile = "fontdesc.bin";
         static readonly string s_LocalizedTable = "locals.bin";
 
         static readonly string s_VSDatabase = "vsdb.bin";
