@@ -56,7 +56,7 @@ namespace TRA_LanguageInstaller
                         string oSubtitle = null;
                         string nSubtitle = null;
                         int offsetToSubtitleStream = 0;
-                        bool toPatch = (s.offsetOfHeaderStream != 2048) ? true : false;
+                        bool toPatch = s.offsetOfHeaderStream != 2048;
 
                         WriteFile(org, dst, s.offsetOfHeaderStream - (uint)org.Position);
                         org.Position += 4;
@@ -345,8 +345,7 @@ namespace TRA_LanguageInstaller
                 if (drmEntIdx < 0)
                     throw new Exception("Couldn't find the font description DRM entry in it's archive");
 
-                uint dataSz = 0;
-                dataSz = drmEntries[drmEntIdx].DataSize + drmEntries[drmEntIdx].GetReferenceCount() * 8;
+                uint dataSz = drmEntries[drmEntIdx].DataSize + drmEntries[drmEntIdx].GetReferenceCount() * 8;
 
                 fnt.Position = drmTblOff;
                 swnt.Write(drmEntry.DataSize);
@@ -357,9 +356,8 @@ namespace TRA_LanguageInstaller
                 swnt.Write(drmEntry.Id);
                 swnt.Write(drmEntry.LangId);
 
-                byte[] drmData = null;
                 fnt.Position = drmDataOff + dataSz;
-                drmData = srnt.ReadBytes((int)(fnt.Length - fnt.Position));
+                byte[] drmData = srnt.ReadBytes((int)(fnt.Length - fnt.Position));
 
                 fnt.Position = drmDataOff;
                 swnt.Write(srlist.ReadBytes((int)(fntlist.Length - fntlist.Position)));
@@ -533,7 +531,7 @@ namespace TRA_LanguageInstaller
                                 string oSubtitle = null;
                                 string nSubtitle = null;
                                 int offsetToSubtitleStream = 0;
-                                bool toPatch = (subtitle.BlockOff != 2048) ? true : false;
+                                bool toPatch = subtitle.BlockOff != 2048;
 
                                 WriteFile(dstOrg, dst, subtitle.BlockOff - (uint)dstOrg.Position);
                                 dstOrg.Position += 4;
@@ -893,7 +891,7 @@ namespace TRA_LanguageInstaller
         {
             int numOfOrgParts = Globals.MainArchive.bigFilesStream.Length;
             int numOfNewParts = Globals.NumOfNewParts;
-            string path = Globals.RootPath + "GEA_Bigfile." + (numOfOrgParts + numOfNewParts).ToString("D4");
+            string path = Globals.RootPath + s_RootBfPrefix + (numOfOrgParts + numOfNewParts).ToString("D4");
 
             LogConsoleAndFile("Creating new part...", LogMsgType.Information);
             Globals.NewPartFile = new FileStream(path, FileMode.Create, FileAccess.ReadWrite);
@@ -923,11 +921,8 @@ namespace TRA_LanguageInstaller
 
         static void ExtractFromArchive(FileStream outputFile, int fileIndex)
         {
-            int archiveId = -1;
-            UInt64 fileOffset = 0;
-
-            fileOffset = Globals.MainArchive.fileInfos[fileIndex].offset * 2048UL;
-            archiveId = (int)(fileOffset / 157286400UL);
+            UInt64 fileOffset = Globals.MainArchive.fileInfos[fileIndex].offset * 2048UL;
+            int archiveId = (int)(fileOffset / 157286400UL);
             fileOffset = fileOffset % 157286400UL;
 
             Globals.MainArchive.bigFilesStream[archiveId].Seek((long)fileOffset, SeekOrigin.Begin);
@@ -987,7 +982,7 @@ namespace TRA_LanguageInstaller
         static void ImportNewOffset(int fileIndex, UInt32 offset)
         {
             Byte[] buffer;
-            Int64 fieldPosition = (Int64)Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 8;
+            Int64 fieldPosition = Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 8;
 
             buffer = BitConverter.GetBytes(offset);
 
@@ -1009,7 +1004,7 @@ namespace TRA_LanguageInstaller
         {
             Byte[] buffer;
             Int64 fieldPosition =
-                (Int64)Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 4;
+                Globals.MainArchive.OffsetTableFileInfos + (fileIndex * 16) + 4;
 
             buffer = BitConverter.GetBytes(size);
 
@@ -1021,7 +1016,7 @@ namespace TRA_LanguageInstaller
 
         static int ImportNewHashAndLocale(UInt32 hash, UInt32 locale)
         {
-            UInt32 filesTableSize = (uint)(Globals.MainArchive.NumOfFiles * 20);
+            UInt32 filesTableSize = Globals.MainArchive.HeaderSize;
             UInt32 newFilesTableSize = filesTableSize + 20;
 
             uint alignedTableSize = (filesTableSize + 2047) & ~2047u;
@@ -1298,8 +1293,7 @@ namespace TRA_LanguageInstaller
 
         static bool IsGameFolder()
         {
-            return File.Exists(Globals.RootPath + s_GameExecutable)
-              ? File.Exists(Globals.RootPath + s_GameExecutable) : false;
+            return File.Exists(Globals.RootPath + s_GameExecutable);
         }
 
         static bool IsAlreadyPatched()
@@ -1622,8 +1616,6 @@ namespace TRA_LanguageInstaller
             {
                 exeStream = File.Open(exePath, FileMode.Open);
 
-                BinaryReader br = new BinaryReader(exeStream);
-
                 MD5CryptoServiceProvider md5gen = new MD5CryptoServiceProvider();
                 md5gen.Initialize();
                 md5gen.ComputeHash(exeStream);
@@ -1679,8 +1671,7 @@ namespace TRA_LanguageInstaller
 
         static void WriteWithPadding(FileStream srcFile, FileStream destFile, uint paddingSize)
         {
-            uint size = 0;
-            size = paddingSize - ((uint)srcFile.Length % paddingSize);
+            uint size = paddingSize - ((uint)srcFile.Length % paddingSize);
             WriteFile(srcFile, destFile, (uint)srcFile.Length);
 
             byte[] array = new byte[size];
