@@ -1594,7 +1594,7 @@ namespace TRA_LanguageInstaller
             LoggingSystem.LogMessage("OS version = {0}", Environment.OSVersion.ToString());
             LoggingSystem.LogMessage("64-bit   OS = {0}", Environment.Is64BitOperatingSystem ? "true" : "false");
             LoggingSystem.LogMessage("64-bit patch = {0}", Environment.Is64BitProcess ? "true" : "false");
-            LoggingSystem.LogMessage("Fcc framework version = {0}", Environment.Version.ToString());
+            LoggingSystem.LogMessage(".NET framework version = {0}", Environment.Version.ToString());
         }
 
         static void LogGameInfo()
